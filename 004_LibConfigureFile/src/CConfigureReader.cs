@@ -67,11 +67,12 @@ namespace LibConfigureFile
         }
 
         /// <summary>
-        /// Always reports failure; the loaded document stays in memory.
+        /// Drops the loaded document, so a later Read returns null until the next Load.
         /// </summary>
         public bool Unload()
         {
-            return false;
+            m_xd.RemoveAll();
+            return true;
         }
 
         #endregion

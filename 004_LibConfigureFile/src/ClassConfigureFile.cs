@@ -101,9 +101,9 @@ namespace LibConfigureFile
             try
             {
                 this.xml.Load(this.filePath);
-                // RemoveAll clears the node's children and attributes but keeps the empty element
-                // itself in the file.
-                this.xml.SelectSingleNode(node).RemoveAll();
+                // The element is removed from its parent, so it is gone from the file.
+                XmlNode oldNode = this.xml.SelectSingleNode(node);
+                oldNode.ParentNode.RemoveChild(oldNode);
                 this.xml.Save(this.filePath);
                 this.accSucceeded = true;
                 return true;
