@@ -54,9 +54,8 @@ namespace FootStramp
 
                     int i = 0;
 
-                    // Enumerates a second time, so if the device count changes between the two
-                    // calls the array can be too short or have empty slots.
-                    foreach (DeviceInstance deviceInstance in directInput.GetDevices(DeviceClass.GameControl, DeviceEnumerationFlags.AttachedOnly))
+                    // Fills the array from the same enumeration that sized it.
+                    foreach (DeviceInstance deviceInstance in x)
                     {
                         SlimDX.DirectInput.Joystick device = new SlimDX.DirectInput.Joystick(directInput, deviceInstance.InstanceGuid);
                         this.systemJoysticks[i] =  device.Information.InstanceName;
@@ -112,6 +111,7 @@ namespace FootStramp
                 // Reads the initial state so a pedal already held down at acquire time does not
                 // count as a new press.
                 this.UpdateStatus();
+                this.bRaiseFootEvent = this.buttons[0];
 
             }
             catch (System.Exception)
