@@ -55,8 +55,7 @@ namespace EvriVia
         }
 
         /// <summary>
-        /// Writes an Encapsulated PDF object. The studyInstanceUID, seriesInstanceUID and AgeVisit
-        /// parameters are never used here; study and series UIDs are created fresh on every call.
+        /// Writes an Encapsulated PDF object in the caller's study and series, with Patient Age.
         /// </summary>
         public static void CreateDcmFromPdf( string pdfFileName , string dcmFileName ,
                int instanceNum, string accessNum, DateTime seriesDateTime, string modality,
@@ -110,7 +109,7 @@ namespace EvriVia
             AttrElm.Value = "NorneVan DICOM";
             dcxObj.insertElement(AttrElm);
 
-            // A single UID generator produces the instance, study and series UIDs for this file.
+            // The UID generator produces the instance UID for this file.
             rzdcxLib.DCXUID d2crdUid = new rzdcxLib.DCXUIDClass();
 
             AttrElm.Init(DcmTag.SopInstanceUid);
@@ -147,6 +146,10 @@ namespace EvriVia
             AttrElm.Value = patientBirthDate;
             dcxObj.insertElement(AttrElm);
 
+            AttrElm.Init(DcmTag.PatientAge);
+            AttrElm.Value = AgeVisit;
+            dcxObj.insertElement(AttrElm);
+
             AttrElm.Init(DcmTag.ReferringPhysicianName);
             AttrElm.Value = Physician;
             dcxObj.insertElement(AttrElm);
@@ -160,9 +163,8 @@ namespace EvriVia
             dcxObj.insertElement(AttrElm);
 
             AttrElm.Init(DcmTag.StudyInstanceUid);
-            // Each call makes a new study UID, so two PDFs saved for the same visit land in
-            // different studies. The caller-supplied study UID is ignored.
-            AttrElm.Value = d2crdUid.CreateUID(UID_TYPE.UID_TYPE_STUDY);
+            // The caller's study UID, so the report lands in the visit's study.
+            AttrElm.Value = studyInstanceUID;
             dcxObj.insertElement(AttrElm);
 
             AttrElm.Init(DcmTag.StudyDate);
@@ -187,7 +189,7 @@ namespace EvriVia
             dcxObj.insertElement(AttrElm);
 
             AttrElm.Init(DcmTag.SeriesInstanceUid);
-            AttrElm.Value = d2crdUid.CreateUID(UID_TYPE.UID_TYPE_SERIES);
+            AttrElm.Value = seriesInstanceUID;
             dcxObj.insertElement(AttrElm);
 
             AttrElm.Init(DcmTag.Modality);
@@ -250,7 +252,7 @@ namespace EvriVia
         }
 
         /// <summary>
-        /// Writes a secondary-capture style object from bitmap frames. Unlike the PDF path, it uses
+        /// Writes a secondary-capture style object from bitmap frames. Like the PDF path, it uses
         /// the caller's study and series UIDs, so several images can share one study and series. It
         /// also adds Patient Age.
         /// </summary>
