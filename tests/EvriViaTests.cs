@@ -124,17 +124,17 @@ namespace Tests
         }
 
         [Fact]
-        public void CreateDcmFromPdfWithAMissingPdfShowsAMessageAndWritesNothing()
+        public async Task CreateDcmFromPdfWithAMissingPdfShowsAMessageAndWritesNothing()
         {
             string dcm = Path.Combine(folder, "none.dcm");
             Task call = Task.Run(() => Pdf(Path.Combine(folder, "missing.pdf"), dcm));
             Assert.Contains("missing.pdf", CloseMessageBox());
-            call.Wait();
+            await call;
             Assert.False(File.Exists(dcm));
         }
 
         [Fact]
-        public void ConvertToBitmapSavesABmpOrShowsAMessage()
+        public async Task ConvertToBitmapSavesABmpOrShowsAMessage()
         {
             string path = Bmp("image.bmp", Color.Red);
             Assert.Equal("BM", System.Text.Encoding.ASCII.GetString(File.ReadAllBytes(path), 0, 2));
@@ -143,7 +143,7 @@ namespace Tests
 
             Task call = Task.Run(() => ClassDcmPacs.ConvertToBitmap(Path.Combine(folder, "no", "such.bmp"), new Bitmap(2, 2)));
             Assert.Contains("no/such.bmp", CloseMessageBox());
-            call.Wait();
+            await call;
         }
 
         [Fact]

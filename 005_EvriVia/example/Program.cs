@@ -1,13 +1,15 @@
 using System;
 using System.Drawing;
 using System.IO;
+using System.Management;
 using rzdcxLib;
 
 namespace EvriVia
 {
-    // Saves an image as BMP, makes a DICOM image object from it and an Encapsulated PDF object
-    // from a report, both in one new study, and sends both to a PACS. Each send shows a message
-    // box; the program waits for Enter after each, so that it can be read and closed.
+    // Prints the machine's identifiers, saves an image as BMP, makes a DICOM image object from it
+    // and an Encapsulated PDF object from a report, both in one new study, and sends both to a
+    // PACS. Each send shows a message box; the program waits for Enter after each, so that it can
+    // be read and closed.
     static class Program
     {
         static int Main(string[] args)
@@ -17,6 +19,17 @@ namespace EvriVia
                 Console.WriteLine("usage: EvriViaExample.exe <report.pdf> <image> <output folder> <PACS host> <PACS port>");
                 return 2;
             }
+            // The machine's identifiers, read from a few instances put in the WMI stand-in.
+            ManagementClass.AddInstance("Win32_ComputerSystemProduct").SetPropertyValue("UUID", "4C4C4544-0042-3510-8052-B4C04F564433");
+            ManagementClass.AddInstance("Win32_Processor").SetPropertyValue("ProcessorId", "BFEBFBFF000906EA");
+            ManagementObject disk = ManagementClass.AddInstance("Win32_LogicalDisk");
+            disk.SetPropertyValue("DeviceID", "C:");
+            disk.SetPropertyValue("VolumeSerialNumber", "5A3C9E21");
+            ManagementClass.AddInstance("Win32_BaseBoard").SetPropertyValue("SerialNumber", "/7XJ9K2S/CNFCW0089A00B6/");
+            Console.WriteLine("UUID: " + ComputerID.UUID());
+            Console.WriteLine("board serial: " + ComputerID.BoardSn());
+            Console.WriteLine("account of S-1-5-18: " + ComputerID.UserNameSID("S-1-5-18"));
+
             string pdf = args[0], image = args[1], folder = args[2], host = args[3], port = args[4];
             Directory.CreateDirectory(folder);
             string bmp = Path.Combine(folder, "image1.bmp");
