@@ -8,6 +8,7 @@ using System.Drawing;
 using System.Drawing.Imaging;
 using System.Globalization;
 using System.IO;
+using System.Linq;
 using System.Numerics;
 using System.Runtime.InteropServices;
 using System.Text;
@@ -221,9 +222,9 @@ namespace rzdcxLib
             int exitCode = Dcmtk.Run("storescu", "-aet " + Dcmtk.Quote(localAeTitle) + " -aec " + Dcmtk.Quote(targetAeTitle) + " "
                 + Dcmtk.Quote(host) + " " + port + " " + Dcmtk.Quote(fileName), out output);
             // storescu marks a failed or refused association as fatal ("F: ").
-            Match fatal = Regex.Match(output, "^F: (.*?)\r?$", RegexOptions.Multiline);
-            if (fatal.Success)
-                throw new COMException(fatal.Groups[1].Value);
+            MatchCollection fatal = Regex.Matches(output, "^F: (.*?)\r?$", RegexOptions.Multiline);
+            if (fatal.Count > 0)
+                throw new COMException(string.Join(" ", fatal.Cast<Match>().Select(line => line.Groups[1].Value)));
             if (exitCode == 0)
                 acceptedFileNames = fileName;
             else
