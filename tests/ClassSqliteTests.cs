@@ -47,6 +47,23 @@ namespace Tests
         }
 
         [Fact]
+        public void CreateTableOpensABareFileNameInTheCurrentFolder()
+        {
+            string name = "bare-" + Guid.NewGuid().ToString("N") + ".sqlite";
+            try
+            {
+                Assert.Equal("database.sqlite created\nPatient,Physician,Initial table are ready!", db.CreateTable(name));
+                Assert.True(File.Exists(name));
+            }
+            finally
+            {
+                db.Dispose();
+                SQLiteConnection.ClearAllPools();
+                File.Delete(name);
+            }
+        }
+
+        [Fact]
         public void CreateTableReturnsErrorTextForAPathThatCannotBeOpened()
         {
             Directory.CreateDirectory(path);

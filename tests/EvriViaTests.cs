@@ -204,9 +204,12 @@ namespace Tests
             ClassDcmPacs.SendToPacs(dcm, "COLPO", "PACS", "127.0.0.1", FreePort().ToString(), log, "HN42");
             Assert.StartsWith("Send file to PACS fail: ", CloseMessageBox());
             WaitFor(() => File.Exists(log) && File.ReadAllText(log).EndsWith("\n"));
-            string[] lines = File.ReadAllLines(log);
-            Assert.Single(lines);
-            Assert.Contains("[HN42] [Send file to PACS fail: ", lines[0]);
+            Assert.Single(File.ReadAllLines(log));
+
+            ClassDcmPacs.SendToPacs(dcm, "COLPO", "PACS", "127.0.0.1", "", log, "HN42");
+            Assert.StartsWith("Send file to PACS fail: ", CloseMessageBox());
+            WaitFor(() => File.ReadAllText(log).Split('\n').Length == 3);
+            Assert.All(File.ReadAllLines(log), line => Assert.Contains("[HN42] [Send file to PACS fail: ", line));
         }
     }
 }

@@ -48,11 +48,13 @@ namespace ClassSqlite
             try
             {
                 string filePath = Path.GetDirectoryName(m_sqliteFilePath);
-                if (!Directory.Exists(filePath))
+                // A bare file name has no folder part, and the file goes in the current folder.
+                if (!string.IsNullOrEmpty(filePath) && !Directory.Exists(filePath))
                 {
                     Directory.CreateDirectory(filePath);
                     v_Result = "Create DB folder\n";
                 }
+                if (sqliteConn != null) sqliteConn.Dispose();
                 sqliteConn = new SQLiteConnection("Data Source=" + m_sqliteFilePath + ";Version=3;");
                 sqliteConn.Open();
                 // Opening creates the file if it is absent and reuses it otherwise, so this text

@@ -374,9 +374,8 @@ namespace EvriVia
             dcxObj.insertElement(AttrElm);
 
             AttrElm.Init(DcmTag.SeriesNumber);
-            // The instance number is reused as the series number, so each image gets its own
-            // series number.
-            AttrElm.Value = intanceNum;
+            // As in the PDF path, every object of the series gets series number 1.
+            AttrElm.Value = "1";
             dcxObj.insertElement(AttrElm);
 
             AttrElm.Init(DcmTag.SeriesDate);
@@ -400,8 +399,8 @@ namespace EvriVia
         }
 
         /// <summary>
-        /// This is async void, so callers cannot await it or see its exceptions. Only COMException
-        /// is caught and logged.
+        /// This is async void, so callers cannot await it or see its exceptions. A COMException, or
+        /// a port that is not a number from 0 to 65535, is shown and logged as a failed send.
         /// </summary>
         public async static void SendToPacs(string dicomFileName, string localAe, string targetAe, string pacsHost, string pacsPort,
             string logFilePath, string hn)
@@ -426,7 +425,7 @@ namespace EvriVia
                         MessageBox.Show("Failed files: " + rejectedFilenameList, "C-STORE");
                     }
                 }
-                catch (System.Runtime.InteropServices.COMException e)
+                catch (Exception e) when (e is System.Runtime.InteropServices.COMException || e is FormatException || e is OverflowException)
                 {
                     MessageBox.Show("Send file to PACS fail: " + e.Message, "C-STORE");
                     // AppendText creates the log file if it does not exist. Each failure is
