@@ -42,50 +42,50 @@ namespace ClassSqlite
         /// EXISTS tables keep existing data on later calls. Every other method uses the connection
         /// opened here, so this must run first.
         /// </summary>
-        public string CreateTable(string m_sqliteFilePath)
+        public string CreateTable(string sqliteFilePath)
         {
             string v_Result = "";
             try
             {
-                string filePath = Path.GetDirectoryName(m_sqliteFilePath);
+                string folderPath = Path.GetDirectoryName(sqliteFilePath);
                 // A bare file name has no folder part, and the file goes in the current folder.
-                if (!string.IsNullOrEmpty(filePath) && !Directory.Exists(filePath))
+                if (!string.IsNullOrEmpty(folderPath) && !Directory.Exists(folderPath))
                 {
-                    Directory.CreateDirectory(filePath);
+                    Directory.CreateDirectory(folderPath);
                     v_Result = "Create DB folder\n";
                 }
                 if (sqliteConn != null) sqliteConn.Dispose();
-                sqliteConn = new SQLiteConnection("Data Source=" + m_sqliteFilePath + ";Version=3;");
+                sqliteConn = new SQLiteConnection("Data Source=" + sqliteFilePath + ";Version=3;");
                 sqliteConn.Open();
                 // Opening creates the file if it is absent and reuses it otherwise, so this text
                 // appears in both cases.
                 v_Result += "database.sqlite created\n";
                 // UNIQUE(FirstName,LastName) and UNIQUE(HN) make AddPatient and UpdatePatient
                 // throw on a repeated name pair or HN.
-                var createTableCommand = new SQLiteCommand(
+                var createPatientTableCommand = new SQLiteCommand(
                    "CREATE TABLE IF NOT EXISTS Patient (PatientId INTEGER PRIMARY KEY AUTOINCREMENT,Initial TEXT, FirstName TEXT,LastName TEXT,BirthDate TEXT,HN TEXT, UNIQUE(FirstName,LastName),UNIQUE(HN))",
                    sqliteConn
                    );
-                createTableCommand.ExecuteNonQuery();
+                createPatientTableCommand.ExecuteNonQuery();
 
-                var createTableCommand01 = new SQLiteCommand(
+                var createPhysicianTableCommand = new SQLiteCommand(
                  "CREATE TABLE IF NOT EXISTS Physician (PhysicianId INTEGER PRIMARY KEY AUTOINCREMENT,Initial TEXT, FirstName TEXT,LastName TEXT, UNIQUE(FirstName,LastName))",
                  sqliteConn
                  );
-                createTableCommand01.ExecuteNonQuery();
+                createPhysicianTableCommand.ExecuteNonQuery();
 
-                var createTableCommand02 = new SQLiteCommand(
+                var createInitialDocTableCommand = new SQLiteCommand(
                  "CREATE TABLE IF NOT EXISTS InitialDoc (Initial TEXT PRIMARY KEY)",
                  sqliteConn
                  );
-                createTableCommand02.ExecuteNonQuery();
+                createInitialDocTableCommand.ExecuteNonQuery();
 
 
-                var createTableCommand03 = new SQLiteCommand(
+                var createInitialPatTableCommand = new SQLiteCommand(
                 "CREATE TABLE IF NOT EXISTS InitialPat (Initial TEXT PRIMARY KEY)",
                 sqliteConn
                 );
-                createTableCommand03.ExecuteNonQuery();
+                createInitialPatTableCommand.ExecuteNonQuery();
 
                 // Seeding runs after all four tables exist. 0 selects InitialDoc and 1 selects
                 // InitialPat.
@@ -104,13 +104,13 @@ namespace ClassSqlite
         }
 
         /// <summary>
-        /// Any intialType other than 0 selects InitialPat. Defaults are written only when the table
+        /// Any initialType other than 0 selects InitialPat. Defaults are written only when the table
         /// is empty, so if every title is deleted the defaults come back on the next CreateTable.
         /// </summary>
-        private void CheckAndInsertDefaultRows(SQLiteConnection conn,int intialType)
+        private void CheckAndInsertDefaultRows(SQLiteConnection conn,int initialType)
         {
             string sqlCount = "";
-            if (intialType == 0)
+            if (initialType == 0)
             {
                 sqlCount = "SELECT COUNT(*) FROM InitialDoc";
             }
@@ -124,7 +124,7 @@ namespace ClassSqlite
                 if (count == 0)
                 {
                     string sqlInsert = "";
-                    if (intialType == 0)
+                    if (initialType == 0)
                     {
                         // Several INSERT statements run in one command. Initial is the primary
                         // key, so a repeated value in this list would make the seeding throw.
@@ -263,12 +263,12 @@ namespace ClassSqlite
         /// </summary>
         public int DeleteInitialDoc(string initial)
         {
-            var insertCommand = new SQLiteCommand(
+            var deleteCommand = new SQLiteCommand(
                   "DELETE FROM InitialDoc where initial=@Initial",
                   sqliteConn
                   );
-            insertCommand.Parameters.AddWithValue("@Initial", initial);
-            return insertCommand.ExecuteNonQuery();
+            deleteCommand.Parameters.AddWithValue("@Initial", initial);
+            return deleteCommand.ExecuteNonQuery();
         }
 
         /// <summary>
@@ -289,12 +289,12 @@ namespace ClassSqlite
         /// </summary>
         public int DeleteInitialPay(string initial)
         {
-            var insertCommand = new SQLiteCommand(
+            var deleteCommand = new SQLiteCommand(
                   "DELETE FROM InitialPat where initial=@Initial",
                   sqliteConn
                   );
-            insertCommand.Parameters.AddWithValue("@Initial", initial);
-            return insertCommand.ExecuteNonQuery();
+            deleteCommand.Parameters.AddWithValue("@Initial", initial);
+            return deleteCommand.ExecuteNonQuery();
         }
 
         /// <summary>
