@@ -46,16 +46,16 @@ namespace FootStramp
             try
             {
                 DirectInput directInput = new DirectInput();
-                var x = directInput.GetDevices(DeviceClass.GameControl, DeviceEnumerationFlags.AttachedOnly);
+                var devices = directInput.GetDevices(DeviceClass.GameControl, DeviceEnumerationFlags.AttachedOnly);
 
-                if (x.Count > 0)
+                if (devices.Count > 0)
                 {
-                    this.systemJoysticks = new string[x.Count];
+                    this.systemJoysticks = new string[devices.Count];
 
                     int i = 0;
 
                     // Fills the array from the same enumeration that sized it.
-                    foreach (DeviceInstance deviceInstance in x)
+                    foreach (DeviceInstance deviceInstance in devices)
                     {
                         SlimDX.DirectInput.Joystick device = new SlimDX.DirectInput.Joystick(directInput, deviceInstance.InstanceGuid);
                         this.systemJoysticks[i] =  device.Information.InstanceName;
@@ -182,7 +182,7 @@ namespace FootStramp
                     if (filterNoise > 7)
                     {
                         filterNoise = 0;
-                        this.OnFootStramp(this, (EventArgs)e);
+                        this.OnFootStramp(this, e);
                         // Blocks further events until UpdateStatus sees the button released and
                         // clears this flag.
                         this.bRaiseFootEvent = true;
@@ -198,7 +198,7 @@ namespace FootStramp
                 this.pollTime.Stop();
                 this.pollTime.Enabled = false;
                 if (OnDeviceEject != null)
-                    this.OnDeviceEject(this, (EventArgs)e);
+                    this.OnDeviceEject(this, e);
             }
         }
     }
