@@ -110,10 +110,10 @@ namespace EvriVia
             dcxObj.insertElement(AttrElm);
 
             // The UID generator produces the instance UID for this file.
-            rzdcxLib.DCXUID d2crdUid = new rzdcxLib.DCXUIDClass();
+            rzdcxLib.DCXUID uidGenerator = new rzdcxLib.DCXUIDClass();
 
             AttrElm.Init(DcmTag.SopInstanceUid);
-            AttrElm.Value = d2crdUid.CreateUID(UID_TYPE.UID_TYPE_INSTANCE);
+            AttrElm.Value = uidGenerator.CreateUID(UID_TYPE.UID_TYPE_INSTANCE);
             dcxObj.insertElement(AttrElm);
 
             AttrElm.Init(DcmTag.InstanceNumber);
@@ -256,7 +256,7 @@ namespace EvriVia
         /// the caller's study and series UIDs, so several images can share one study and series. It
         /// also adds Patient Age.
         /// </summary>
-        public static void CreateDcmFileFromBmp(string dcmFileName, int intanceNum, string listBmpFile, string accessNum,
+        public static void CreateDcmFileFromBmp(string dcmFileName, int instanceNum, string listBmpFile, string accessNum,
             DateTime seriesDateTime, string modality, string patientName, string HN, DateTime patBirthDate, string AgeVisit, string Physician,
             string institutionName, string stationName,
             string studyInstanceUID, DateTime studyDate, string seriesInstanceUID)
@@ -282,14 +282,14 @@ namespace EvriVia
             AttrElm.Value = "NorneVan DICOM";
             dcxObj.insertElement(AttrElm);
 
-            rzdcxLib.DCXUID d2crdUid = new rzdcxLib.DCXUIDClass();
+            rzdcxLib.DCXUID uidGenerator = new rzdcxLib.DCXUIDClass();
 
             AttrElm.Init(DcmTag.SopInstanceUid);
-            AttrElm.Value = d2crdUid.CreateUID(UID_TYPE.UID_TYPE_INSTANCE);
+            AttrElm.Value = uidGenerator.CreateUID(UID_TYPE.UID_TYPE_INSTANCE);
             dcxObj.insertElement(AttrElm);
 
             AttrElm.Init(DcmTag.InstanceNumber);
-            AttrElm.Value = intanceNum;
+            AttrElm.Value = instanceNum;
             dcxObj.insertElement(AttrElm);
 
             AttrElm.Init(DcmTag.InstanceCreationDate);

@@ -31,7 +31,7 @@ namespace EvriVia
             string accountName = null;
             try
             {
-                accountName = sid.Translate(typeof(NTAccount)).Value.ToString();
+                accountName = sid.Translate(typeof(NTAccount)).Value;
             }
             catch { accountName = null; }
 
